@@ -27,6 +27,13 @@ namespace Lorrabex.CloudServices.Wpf
         public int ForceUpdate;
     }
 
+    /// <summary>Values of <see cref="UpdateCheckResult.Status"/>, as CloudServices sets them (0: none).</summary>
+    public static class UpdateCheckStatus
+    {
+        public const int HasUpdate = 1;   // newer build on the server
+        public const int Latest = 2;      // same build on the server
+    }
+
     public sealed class AdBannerResult
     {
         public int Id;

@@ -90,7 +90,7 @@ namespace LorrabexReminder
             if (r == null) return;
             if (_store != null)
             {
-                if (r.Repeat == RepeatType.None)
+                if (r.Repeat == RepeatType.Never)
                 {
                     r.IsCompleted = true;
                     r.CompletedAt = DateTime.Now;
@@ -188,7 +188,7 @@ namespace LorrabexReminder
             if (r == null) return null;
             // One-off reminders return their own due time unchanged, even if it is already in the
             // past.
-            if (r.Repeat == RepeatType.None) return r.EffectiveDateTime;
+            if (r.Repeat == RepeatType.Never) return r.EffectiveDateTime;
 
             var time = r.Time ?? TimeSpan.Zero;
             var now = DateTime.Now;

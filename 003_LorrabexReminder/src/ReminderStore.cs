@@ -1,4 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
 
 namespace LorrabexReminder
 {
@@ -26,5 +31,102 @@ namespace LorrabexReminder
         public string deviceId = "";
         public string savedAt = "";
         public List<Reminder> reminders = new List<Reminder>();
+    }
+
+    /// <summary>
+    /// The reminders of this device, kept in one FileContainer file. Deleted reminders stay in
+    /// the list as tombstones (DeletedAt set), since sync never propagates a removal.
+    /// </summary>
+    public class ReminderStore
+    {
+        private readonly string _dataFile;
+        private readonly string _bakFile;
+
+        public List<Reminder> Reminders { get; private set; } = new List<Reminder>();
+
+        public ReminderStore() : this(AppPaths.DataFile, AppPaths.BakFile) { }
+
+        /// <summary>Loads the file; a missing file is an empty list.</summary>
+        public ReminderStore(string dataFile, string bakFile)
+        {
+            _dataFile = dataFile;
+            _bakFile = bakFile;
+            if (File.Exists(_dataFile))
+                Reminders = JsonConvert.DeserializeObject<FileContainer>(File.ReadAllText(_dataFile), JsonDefaults.Settings)?.reminders
+                            ?? new List<Reminder>();
+        }
+
+        /// <summary>Writes the file; the file it replaces is kept as the backup.</summary>
+        public void Persist()
+        {
+            var container = new FileContainer
+            {
+                appVersion = Branding.AppVersion,
+                deviceId = UserSettings.Current.DeviceId,
+                savedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
+                reminders = Reminders
+            };
+            Directory.CreateDirectory(Path.GetDirectoryName(_dataFile));
+            var temp = _dataFile + ".tmp";
+            File.WriteAllText(temp, JsonConvert.SerializeObject(container, JsonDefaults.Settings));
+            if (File.Exists(_dataFile)) File.Replace(temp, _dataFile, _bakFile);
+            else File.Move(temp, _dataFile);
+        }
+
+        /// <summary>
+        /// Adds a new reminder or replaces the one with its Id, stamps it as changed on this
+        /// device, re-arms its alarm at its next due moment and persists.
+        /// </summary>
+        public void Save(Reminder r)
+        {
+            int index = Reminders.FindIndex(x => x.Id == r.Id);
+            if (index < 0) Reminders.Add(r);
+            else { Reminders[index] = r; r.Rev++; }
+            r.UpdatedAt = DateTime.UtcNow;
+            r.SourceDeviceId = UserSettings.Current.DeviceId;
+            r.Notified = false;
+            r.NotifiedAt = null;
+            r.NextDueAt = ReminderPopupManager.ComputeNextDue(r);
+            Persist();
+        }
+
+        /// <summary>Marks the reminder deleted (a tombstone) and persists.</summary>
+        public void Delete(Reminder r)
+        {
+            r.DeletedAt = r.UpdatedAt = DateTime.UtcNow;
+            r.Rev++;
+            Persist();
+        }
+
+        private static DateTime? DueOf(Reminder r) => r.NextDueAt ?? r.EffectiveDateTime;
+
+        /// <summary>Reminders whose alarm is due at <paramref name="now"/> and not yet sent.</summary>
+        public List<Reminder> DueNow(DateTime now)
+            => Reminders.Where(r => r.DeletedAt == null && !r.IsCompleted && !r.Notified
+                                    && DueOf(r) is DateTime due && due <= now).ToList();
+
+        /// <summary>
+        /// The reminders listed under a category on <paramref name="today"/>: Completed lists the
+        /// completed ones, the others only open ones, each period those due within it.
+        /// </summary>
+        public List<Reminder> InCategory(CategoryKind kind, DateTime today)
+        {
+            today = today.Date;
+            var week = today.AddDays(-(((int)today.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7));
+            var month = today.AddDays(1 - today.Day);
+            var year = month.AddMonths(1 - today.Month);
+            (DateTime From, DateTime To)? period = kind switch
+            {
+                CategoryKind.ThisDay => (today, today.AddDays(1)),
+                CategoryKind.ThisWeek => (week, week.AddDays(7)),
+                CategoryKind.ThisMonth => (month, month.AddMonths(1)),
+                CategoryKind.ThisYear => (year, year.AddYears(1)),
+                CategoryKind.Future => (today.AddDays(1), DateTime.MaxValue),
+                _ => null
+            };
+            return Reminders.Where(r => r.DeletedAt == null && r.IsCompleted == (kind == CategoryKind.Completed)
+                                        && (period == null || DueOf(r) is DateTime due && due >= period.Value.From && due < period.Value.To))
+                            .ToList();
+        }
     }
 }

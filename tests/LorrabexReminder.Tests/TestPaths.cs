@@ -1,0 +1,32 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace LorrabexReminder.Tests
+{
+    internal static class TestPaths
+    {
+        /// <summary>
+        /// Points the app-data folder (settings, reminders, logs, sync state) at a temporary
+        /// folder before any test touches AppPaths, and fixes the culture the texts are read in.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "lorrabex-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+            Environment.SetEnvironmentVariable("APPDATA", root);
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+        }
+
+        public static string NewFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "lorrabex-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
