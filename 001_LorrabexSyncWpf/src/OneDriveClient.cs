@@ -17,7 +17,12 @@ namespace Lorrabex.Sync.Wpf
     /// </summary>
     internal sealed class OneDriveClient
     {
-        private const string GraphBase = "https://graph.microsoft.com/v1.0/";
+        /// <summary>
+        /// LORRABEX_GRAPH_URL, when set, replaces the Graph address, e.g. with a stand-in's
+        /// http://127.0.0.1:5080/ on a machine that can't reach Graph.
+        /// </summary>
+        private static readonly string GraphBase = Environment.GetEnvironmentVariable("LORRABEX_GRAPH_URL") is string url && url.Length > 0
+            ? url : "https://graph.microsoft.com/v1.0/";
         private const string ItemPath = "me/drive/special/approot:/reminders.json";
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -14,6 +15,7 @@ namespace Lorrabex.Sync.Wpf
         readonly IReminderSyncSource _source; // who we read/write local reminders through
         readonly SyncStateStore _state;
         readonly OneDriveClient _onedrive = new OneDriveClient();
+        List<SyncConflict> _reported;         // the last pass's conflicts, for the user's choices
 
         public SyncEngine(IReminderSyncSource source, SyncStateStore state)
         { _source = source; _state = state; }
@@ -29,10 +31,11 @@ namespace Lorrabex.Sync.Wpf
 
         public async Task<SyncOutcome> SyncOnceAsync(IDictionary<string, bool> choices = null)
         {
-            return await _state.RunExclusiveAsync(async () =>
+            var result = await _state.RunExclusiveAsync(async () =>
             {
                 var outcome = new SyncOutcome();
                 if (!_state.Current.Enabled) { outcome.Skipped = true; return outcome; }
+                if (choices != null) ApplyChoices(choices);
 
                 string token;
                 try { token = await SyncAuth.AcquireTokenAsync().ConfigureAwait(false); }
@@ -217,6 +220,34 @@ namespace Lorrabex.Sync.Wpf
                 await ConvergeAfterPushAsync(token, outcome, choices).ConfigureAwait(false);
                 return outcome;
             }).ConfigureAwait(false);
+            if (result.Conflicts != null) _reported = result.Conflicts;
+            return result;
+        }
+
+        /// <summary>
+        /// The pass that reported the conflicts already kept the newer edit on both sides, so
+        /// each copy the user chose instead is put back locally as a new edit for this pass to push.
+        /// </summary>
+        void ApplyChoices(IDictionary<string, bool> choices)
+        {
+            var reported = _reported;
+            _reported = null;
+            if (reported == null) return;
+            var doc = JObject.Parse(_source.GetLocalJson());
+            if (!(doc["Reminders"] is JArray reminders)) return;
+            bool changed = false;
+            foreach (var conflict in reported)
+            {
+                if (!choices.TryGetValue(conflict.Id, out var keepLocal)) continue;
+                var chosen = JObject.Parse(keepLocal ? conflict.LocalJson : conflict.RemoteJson);
+                var current = reminders.OfType<JObject>().FirstOrDefault(o => string.Equals((string)o["Id"], conflict.Id, StringComparison.OrdinalIgnoreCase));
+                if (current == null || !CloudEnvelope.ContentDiffers(current, chosen)) continue;
+                chosen["Rev"] = Math.Max((long?)current["Rev"] ?? 0, (long?)chosen["Rev"] ?? 0) + 1;
+                chosen["UpdatedAt"] = DateTime.UtcNow;
+                current.Replace(chosen);
+                changed = true;
+            }
+            if (changed) _source.AdoptMerged(doc.ToString(Newtonsoft.Json.Formatting.Indented));
         }
 
         /// <summary>Post-push convergence: re-pull, absorb concurrent remote edits locally and

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Lorrabex.Sync.Wpf;
 using Newtonsoft.Json;
 
 namespace LorrabexReminder
@@ -30,17 +31,24 @@ namespace LorrabexReminder
         public string appVersion = "";
         public string deviceId = "";
         public string savedAt = "";
+        [JsonProperty("Reminders")]
         public List<Reminder> reminders = new List<Reminder>();
     }
 
     /// <summary>
     /// The reminders of this device, kept in one FileContainer file. Deleted reminders stay in
-    /// the list as tombstones (DeletedAt set), since sync never propagates a removal.
+    /// the list as tombstones (DeletedAt set), since sync never propagates a removal. Sync reads
+    /// and replaces the list from a background thread, so writes hold the store's lock.
     /// </summary>
-    public class ReminderStore
+    public class ReminderStore : IReminderSyncSource
     {
         private readonly string _dataFile;
         private readonly string _bakFile;
+        private readonly object _gate = new object();
+        private string _savedAt = "";
+
+        /// <summary>Raised after every write of the file.</summary>
+        public event Action Changed;
 
         public List<Reminder> Reminders { get; private set; } = new List<Reminder>();
 
@@ -51,26 +59,66 @@ namespace LorrabexReminder
         {
             _dataFile = dataFile;
             _bakFile = bakFile;
-            if (File.Exists(_dataFile))
-                Reminders = JsonConvert.DeserializeObject<FileContainer>(File.ReadAllText(_dataFile), JsonDefaults.Settings)?.reminders
-                            ?? new List<Reminder>();
+            if (!File.Exists(_dataFile)) return;
+            var container = JsonConvert.DeserializeObject<FileContainer>(File.ReadAllText(_dataFile), JsonDefaults.Settings);
+            Reminders = container?.reminders ?? new List<Reminder>();
+            _savedAt = container?.savedAt ?? "";
+        }
+
+        /// <summary>The FileContainer JSON as the last Persist saved it.</summary>
+        public string GetLocalJson()
+        {
+            lock (_gate)
+            {
+                var container = new FileContainer
+                {
+                    appVersion = Branding.AppVersion,
+                    deviceId = UserSettings.Current.DeviceId,
+                    savedAt = _savedAt,
+                    reminders = Reminders
+                };
+                return JsonConvert.SerializeObject(container, JsonDefaults.Settings);
+            }
         }
 
         /// <summary>Writes the file; the file it replaces is kept as the backup.</summary>
         public void Persist()
         {
-            var container = new FileContainer
+            lock (_gate)
             {
-                appVersion = Branding.AppVersion,
-                deviceId = UserSettings.Current.DeviceId,
-                savedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-                reminders = Reminders
-            };
-            Directory.CreateDirectory(Path.GetDirectoryName(_dataFile));
-            var temp = _dataFile + ".tmp";
-            File.WriteAllText(temp, JsonConvert.SerializeObject(container, JsonDefaults.Settings));
-            if (File.Exists(_dataFile)) File.Replace(temp, _dataFile, _bakFile);
-            else File.Move(temp, _dataFile);
+                _savedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+                Directory.CreateDirectory(Path.GetDirectoryName(_dataFile));
+                var temp = _dataFile + ".tmp";
+                File.WriteAllText(temp, GetLocalJson());
+                if (File.Exists(_dataFile)) File.Replace(temp, _dataFile, _bakFile);
+                else File.Move(temp, _dataFile);
+            }
+            Changed?.Invoke();
+        }
+
+        /// <summary>
+        /// Takes the merged reminders as this device's list, saves and raises Changed. A reminder
+        /// the merge left as it was stays this device's own object (the popup may hold it); one
+        /// that came from the cloud, which carries no device-local fields, keeps this device's
+        /// ringtone file and gets its next due moment.
+        /// </summary>
+        public void AdoptMerged(string mergedJson)
+        {
+            var merged = JsonConvert.DeserializeObject<FileContainer>(mergedJson, JsonDefaults.Settings)?.reminders ?? new List<Reminder>();
+            lock (_gate)
+            {
+                string Json(Reminder r) => JsonConvert.SerializeObject(r, JsonDefaults.Settings);
+                for (int i = 0; i < merged.Count; i++)
+                {
+                    var r = merged[i];
+                    var own = Reminders.Find(x => x.Id == r.Id);
+                    if (own != null && Json(own) == Json(r)) { merged[i] = own; continue; }
+                    if (own != null && r.RingtonePath == "") r.RingtonePath = own.RingtonePath;
+                    r.NextDueAt ??= ReminderPopupManager.ComputeNextDue(r);
+                }
+                Reminders = merged;
+            }
+            Persist();
         }
 
         /// <summary>
@@ -79,9 +127,12 @@ namespace LorrabexReminder
         /// </summary>
         public void Save(Reminder r)
         {
-            int index = Reminders.FindIndex(x => x.Id == r.Id);
-            if (index < 0) Reminders.Add(r);
-            else { Reminders[index] = r; r.Rev++; }
+            lock (_gate)
+            {
+                int index = Reminders.FindIndex(x => x.Id == r.Id);
+                if (index < 0) Reminders.Add(r);
+                else { Reminders[index] = r; r.Rev++; }
+            }
             r.UpdatedAt = DateTime.UtcNow;
             r.SourceDeviceId = UserSettings.Current.DeviceId;
             r.Notified = false;
