@@ -24,5 +24,17 @@ namespace Lorrabex.CloudServices.Wpf
         /// CloudLog drop its messages without error.
         /// </summary>
         public static CloudServiceConfig Active { get; set; } = new CloudServiceConfig();
+
+        /// <summary>
+        /// LORRABEX_SERVER_URL, when set (e.g. http://127.0.0.1:5080), replaces the scheme and host
+        /// of a vendor server URL, so the services can be pointed at a stand-in.
+        /// </summary>
+        internal static string ServerUrl(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("LORRABEX_SERVER_URL");
+            if (string.IsNullOrEmpty(server)) return url;
+            int path = url.IndexOf('/', url.IndexOf("//", StringComparison.Ordinal) + 2);
+            return server.TrimEnd('/') + url.Substring(path);
+        }
     }
 }

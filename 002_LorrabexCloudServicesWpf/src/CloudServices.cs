@@ -24,14 +24,14 @@ namespace Lorrabex.CloudServices.Wpf
         // ---------------------------------------------------------------------
         // URL constants — must match main server hostnames.
         // ---------------------------------------------------------------------
-        private const string VerCheckUrlFmt = "https://www.drarorex.com/software_update/getinfo.php?p_id={0}";
-        private const string NewsUrlFmt = "https://info.drarorex.com/messages/index.php?to=checknews&pid={0}";
-        private const string AdUrlFmt = "https://info.drarorex.com/info_group/index.php?to=getinfonew&pid={0}";
+        private static readonly string VerCheckUrlFmt = CloudServiceConfig.ServerUrl("https://www.drarorex.com/software_update/getinfo.php?p_id={0}");
+        private static readonly string NewsUrlFmt = CloudServiceConfig.ServerUrl("https://info.drarorex.com/messages/index.php?to=checknews&pid={0}");
+        private static readonly string AdUrlFmt = CloudServiceConfig.ServerUrl("https://info.drarorex.com/info_group/index.php?to=getinfonew&pid={0}");
         // Support feedback (Help → Support).
-        private const string SupportUrlHome = "http://www.drarorex.net/drarorex_feedback/index.php?to=home";
-        private const string SupportUrlQuestion = "http://www.drarorex.net/drarorex_feedback/index.php?to=question";
-        private const string SupportUrlMyFb = "http://www.drarorex.net/drarorex_feedback/index.php?to=my-feedback";
-        private const string SupportUrlUnread = "http://www.drarorex.net/drarorex_feedback/index.php?to=fetch-unread-message";
+        private static readonly string SupportUrlHome = CloudServiceConfig.ServerUrl("http://www.drarorex.net/drarorex_feedback/index.php?to=home");
+        private static readonly string SupportUrlQuestion = CloudServiceConfig.ServerUrl("http://www.drarorex.net/drarorex_feedback/index.php?to=question");
+        private static readonly string SupportUrlMyFb = CloudServiceConfig.ServerUrl("http://www.drarorex.net/drarorex_feedback/index.php?to=my-feedback");
+        private static readonly string SupportUrlUnread = CloudServiceConfig.ServerUrl("http://www.drarorex.net/drarorex_feedback/index.php?to=fetch-unread-message");
         private const int HttpTimeoutMs = 15000;
         private const int AdImgTimeoutMs = 10000;   // hard cap on image download
         private const int AdMaxBytes = 8 * 1024 * 1024;

@@ -17,8 +17,8 @@ namespace Lorrabex.CloudServices.Wpf
         private readonly RatingDialogConfig _cfg;
         private readonly RatingTheme _theme;
 
-        private const string HttpsUrl = "https://feedback.example/index.php?to=add";
-        private const string HttpUrl = "http://feedback.example/index.php?to=add";
+        private static readonly string HttpsUrl = CloudServiceConfig.ServerUrl("https://feedback.example/index.php?to=add");
+        private static readonly string HttpUrl = CloudServiceConfig.ServerUrl("http://feedback.example/index.php?to=add");
 
         public Outcome Result { get; private set; } = Outcome.Cancelled;
         public bool ForceExitOnSubmit { get; set; } = true;

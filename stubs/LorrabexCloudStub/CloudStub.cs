@@ -1,6 +1,8 @@
 // Stands in for the servers the apps call and this machine can't reach: the OneDrive App Folder
-// endpoints of Microsoft Graph that OneDriveClient uses. It keeps its files in the folder it is
-// given, so they survive a restart, and accepts only bearer tokens it issued itself.
+// endpoints of Microsoft Graph that OneDriveClient uses, and the vendor's update, news, ad,
+// support and feedback servers that Lorrabex.CloudServices.Wpf calls. It keeps its files in the
+// folder it is given, so they survive a restart and can be edited, and answers from them; the
+// OneDrive part accepts only bearer tokens it issued itself.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,6 +10,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -61,7 +64,7 @@ namespace LorrabexCloudStub
                 {
                     var path = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath);
                     if (path.StartsWith(ItemPath, StringComparison.Ordinal)) OneDrive(ctx, path);
-                    else Reply(ctx, 404, "{\"error\":\"not found\"}");
+                    else Vendor(ctx, path);
                 }
             }
             catch (Exception ex)
@@ -113,6 +116,84 @@ namespace LorrabexCloudStub
                 Reply(ctx, exists ? 200 : 201, JsonConvert.SerializeObject(new { id = ItemId, cTag = Quote(cTag), eTag = Quote(cTag) }));
             }
             else Reply(ctx, 405, "{\"error\":\"method not allowed\"}");
+        }
+
+        // ── Vendor servers ───────────────────────────────────────────────
+        // Data folder: products/<pid>/update.json, news.json, ads.json; support/<page>.html;
+        // support/unread/<guid>.json; files/<name> (ad images, news pages); ratings.json, which
+        // keeps the ratings received. "{server}" in a served text stands for this server.
+
+        private void Vendor(HttpListenerContext ctx, string path)
+        {
+            var query = ctx.Request.QueryString;
+            string to = query["to"];
+            switch (path)
+            {
+                case "/software_update/getinfo.php":
+                    ServeData(ctx, "products", Id(query["p_id"]), "update.json");
+                    break;
+                case "/messages/index.php" when to == "checknews":
+                    ServeData(ctx, "products", Id(query["pid"]), "news.json");
+                    break;
+                case "/info_group/index.php" when to == "getinfonew":
+                    ServeData(ctx, "products", Id(query["pid"]), "ads.json");
+                    break;
+                case "/drarorex_feedback/index.php" when to == "fetch-unread-message":
+                    var unread = Path.Combine(_dataDir, "support", "unread", Path.GetFileName(query["guid"] ?? "") + ".json");
+                    Reply(ctx, 200, File.Exists(unread) ? File.ReadAllText(unread) : "[]");
+                    break;
+                case "/drarorex_feedback/index.php" when to != null:
+                    ServeData(ctx, "support", Path.GetFileName(to) + ".html");
+                    break;
+                case "/index.php" when to == "add" && ctx.Request.HttpMethod == "POST":
+                    Rate(ctx);
+                    break;
+                default:
+                    if (path.StartsWith("/files/", StringComparison.Ordinal)) ServeData(ctx, "files", Path.GetFileName(path));
+                    else Reply(ctx, 404, "{\"error\":\"not found\"}");
+                    break;
+            }
+        }
+
+        private static string Id(string value) => int.TryParse(value, out var id) ? id.ToString() : "0";
+
+        private void ServeData(HttpListenerContext ctx, params string[] parts)
+        {
+            var file = Path.Combine(_dataDir, Path.Combine(parts));
+            if (!File.Exists(file)) { Reply(ctx, 404, "{\"error\":\"not found\"}"); return; }
+            var ext = Path.GetExtension(file).ToLowerInvariant();
+            if (ext == ".json" || ext == ".html")
+            {
+                var text = File.ReadAllText(file).Replace("{server}", BaseUrl.TrimEnd('/'));
+                Reply(ctx, 200, text, ext == ".json" ? "application/json" : "text/html");
+                return;
+            }
+            var bytes = File.ReadAllBytes(file);
+            ctx.Response.ContentType = ext == ".png" ? "image/png" : "application/octet-stream";
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            ctx.Response.Close();
+        }
+
+        /// <summary>Keeps a posted rating in ratings.json; a post without a rate is refused.</summary>
+        private void Rate(HttpListenerContext ctx)
+        {
+            string body;
+            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                body = reader.ReadToEnd();
+            var form = HttpUtility.ParseQueryString(body);
+            if (string.IsNullOrEmpty(form["rate"]))
+            {
+                Reply(ctx, 200, "{\"err\":\"rate is missing\"}");
+                return;
+            }
+            var file = Path.Combine(_dataDir, "ratings.json");
+            var ratings = File.Exists(file) ? JArray.Parse(File.ReadAllText(file)) : new JArray();
+            var rating = new JObject { ["received"] = DateTime.UtcNow };
+            foreach (string key in form.AllKeys) if (key != null) rating[key] = form[key];
+            ratings.Add(rating);
+            File.WriteAllText(file, ratings.ToString(Formatting.Indented));
+            Reply(ctx, 200, "{\"err\":\"\"}");
         }
 
         private static string Quote(string tag) => "\"" + tag + "\"";
