@@ -137,23 +137,66 @@ namespace LorrabexReminder
             r.SourceDeviceId = UserSettings.Current.DeviceId;
             r.Notified = false;
             r.NotifiedAt = null;
+            r.ImportedOverdue = false;
             r.NextDueAt = ReminderPopupManager.ComputeNextDue(r);
+            Persist();
+        }
+
+        /// <summary>
+        /// Takes in reminders from a backup and persists. MergeById replaces the reminders with the
+        /// same Id and adds the rest; AsNew adds each under a new Id; OverwriteAll replaces the
+        /// list, the reminders it drops becoming tombstones so sync does not bring them back. An
+        /// open reminder whose due moment has passed comes in flagged ImportedOverdue.
+        /// </summary>
+        public void Import(List<Reminder> imported, ImportMode mode, DateTime now)
+        {
+            foreach (var r in imported)
+            {
+                if (mode == ImportMode.AsNew) r.Id = Guid.NewGuid();
+                if (!r.IsCompleted && DueOf(r) < now) r.ImportedOverdue = true;
+            }
+            lock (_gate)
+            {
+                if (mode == ImportMode.OverwriteAll)
+                {
+                    var dropped = Reminders.Where(r => !imported.Any(i => i.Id == r.Id)).ToList();
+                    foreach (var r in dropped.Where(r => r.DeletedAt == null)) Tombstone(r);
+                    Reminders = imported.Concat(dropped).ToList();
+                }
+                else
+                {
+                    foreach (var r in imported)
+                    {
+                        int index = Reminders.FindIndex(x => x.Id == r.Id);
+                        if (index < 0) Reminders.Add(r);
+                        else Reminders[index] = r;
+                    }
+                }
+            }
             Persist();
         }
 
         /// <summary>Marks the reminder deleted (a tombstone) and persists.</summary>
         public void Delete(Reminder r)
         {
+            Tombstone(r);
+            Persist();
+        }
+
+        private static void Tombstone(Reminder r)
+        {
             r.DeletedAt = r.UpdatedAt = DateTime.UtcNow;
             r.Rev++;
-            Persist();
         }
 
         private static DateTime? DueOf(Reminder r) => r.NextDueAt ?? r.EffectiveDateTime;
 
-        /// <summary>Reminders whose alarm is due at <paramref name="now"/> and not yet sent.</summary>
+        /// <summary>
+        /// Reminders whose alarm is due at <paramref name="now"/> and not yet sent; imported
+        /// overdue ones are not popped.
+        /// </summary>
         public List<Reminder> DueNow(DateTime now)
-            => Reminders.Where(r => r.DeletedAt == null && !r.IsCompleted && !r.Notified
+            => Reminders.Where(r => r.DeletedAt == null && !r.IsCompleted && !r.Notified && !r.ImportedOverdue
                                     && DueOf(r) is DateTime due && due <= now).ToList();
 
         /// <summary>
