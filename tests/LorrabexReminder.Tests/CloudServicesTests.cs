@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Lorrabex.CloudServices.Wpf;
-using LorrabexCloudStub;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -15,13 +12,8 @@ namespace LorrabexReminder.Tests
     {
         private static readonly Lazy<string> StubData = new Lazy<string>(() =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var data = TestPaths.NewFolder();
-            new CloudStub(port, data).Start();
-            Environment.SetEnvironmentVariable("LORRABEX_SERVER_URL", "http://127.0.0.1:" + port);
+            var stub = TestPaths.StartStub(out var data);
+            Environment.SetEnvironmentVariable("LORRABEX_SERVER_URL", stub.BaseUrl);
             CloudServiceConfig.Active = new CloudServiceConfig { CacheDir = TestPaths.NewFolder() };
             return data;
         });

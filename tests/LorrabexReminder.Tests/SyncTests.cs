@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Lorrabex.Sync.Wpf;
 using LorrabexCloudStub;
@@ -22,13 +20,7 @@ namespace LorrabexReminder.Tests
     {
         private static readonly Lazy<string> StubData = new Lazy<string>(() =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var data = TestPaths.NewFolder();
-            var stub = new CloudStub(port, data);
-            stub.Start();
+            var stub = TestPaths.StartStub(out var data);
             Environment.SetEnvironmentVariable("LORRABEX_GRAPH_URL", stub.BaseUrl);
             SyncAuth.Diagnostic = message => Diagnostics.Enqueue(message);
             return data;

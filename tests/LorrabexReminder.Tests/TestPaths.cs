@@ -1,7 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using LorrabexCloudStub;
 
 namespace LorrabexReminder.Tests
 {
@@ -20,6 +23,19 @@ namespace LorrabexReminder.Tests
             Environment.SetEnvironmentVariable("APPDATA", root);
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-US");
             CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+        }
+
+        /// <summary>Starts the stand-in servers on a free port, with a data folder of their own.</summary>
+        public static CloudStub StartStub(out string dataDir)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            dataDir = NewFolder();
+            var stub = new CloudStub(port, dataDir);
+            stub.Start();
+            return stub;
         }
 
         public static string NewFolder()
