@@ -115,7 +115,7 @@ namespace Lorrabex.Sync.Wpf
 
         // Persist the serialized MSAL v3 cache to %APPDATA%, load it before access and save it
         // after any change, so the refresh token survives restarts.
-        private static readonly string CacheFile = Path.Combine(
+        internal static readonly string CacheFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorrabex Reminder", "msal_cache.bin");
         /// <summary>
         /// Serializes file reads and writes between the before-access and after-access callbacks.

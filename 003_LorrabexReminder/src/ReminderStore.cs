@@ -129,9 +129,7 @@ namespace LorrabexReminder
         {
             lock (_gate)
             {
-                int index = Reminders.FindIndex(x => x.Id == r.Id);
-                if (index < 0) Reminders.Add(r);
-                else { Reminders[index] = r; r.Rev++; }
+                if (AddOrReplace(r)) r.Rev++;
             }
             r.UpdatedAt = DateTime.UtcNow;
             r.SourceDeviceId = UserSettings.Current.DeviceId;
@@ -165,15 +163,19 @@ namespace LorrabexReminder
                 }
                 else
                 {
-                    foreach (var r in imported)
-                    {
-                        int index = Reminders.FindIndex(x => x.Id == r.Id);
-                        if (index < 0) Reminders.Add(r);
-                        else Reminders[index] = r;
-                    }
+                    foreach (var r in imported) AddOrReplace(r);
                 }
             }
             Persist();
+        }
+
+        /// <summary>Adds the reminder, or puts it in place of the one with its Id; true when it replaced one.</summary>
+        private bool AddOrReplace(Reminder r)
+        {
+            int index = Reminders.FindIndex(x => x.Id == r.Id);
+            if (index < 0) Reminders.Add(r);
+            else Reminders[index] = r;
+            return index >= 0;
         }
 
         /// <summary>Marks the reminder deleted (a tombstone) and persists.</summary>

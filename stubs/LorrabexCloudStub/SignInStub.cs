@@ -16,9 +16,8 @@ namespace LorrabexCloudStub
         private const string TenantId = "9188040d-6c67-4c5b-b112-36a304b66dad";
         private static readonly TimeSpan Lifetime = TimeSpan.FromHours(24);
 
-        /// <summary>Where SyncAuth keeps its cache: msal_cache.bin in the app-data folder.</summary>
-        public static string CacheFile => Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Lorrabex Reminder", "msal_cache.bin");
+        /// <summary>Where SyncAuth keeps its cache.</summary>
+        public static string CacheFile => SyncAuth.CacheFile;
 
         /// <summary>Signs the user in with a token the OneDrive stand-in issued from its data folder.</summary>
         public static void SignIn(string dataDir, string user) => WriteCache(user, CloudStub.IssueToken(dataDir, user));

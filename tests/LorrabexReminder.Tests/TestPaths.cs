@@ -17,8 +17,7 @@ namespace LorrabexReminder.Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            var root = Path.Combine(Path.GetTempPath(), "lorrabex-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
+            var root = NewFolder();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
             Environment.SetEnvironmentVariable("APPDATA", root);
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-US");
