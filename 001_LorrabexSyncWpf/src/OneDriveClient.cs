@@ -48,12 +48,15 @@ namespace Lorrabex.Sync.Wpf
             var meta = await GraphGet(ItemPath + "?$select=cTag,id", accessToken, knownCTag).ConfigureAwait(false);
             if (meta.Status == HttpStatusCode.NotModified)
                 return new PullResult { Exists = true, NotModified = true, CTag = knownCTag, StatusCode = (int)meta.Status };
-            // A failed request also lands here, since GraphGet returns the exception message as
-            // the body with status 503. A null body is only the guard for parsing below.
+            // A null body is only the guard for parsing below.
             if (meta.Status == HttpStatusCode.NotFound || meta.Body == null)
                 return new PullResult { Exists = false, StatusCode = (int)meta.Status, ErrorBody = meta.Body };
             if (meta.Status == HttpStatusCode.Unauthorized)
                 return new PullResult { Exists = false, StatusCode = 401, ErrorBody = meta.Body };
+            // Any other failure (throttling, a server error, or a failed request, which GraphGet
+            // returns as status 503) fails the pull, so no content goes out without its cTag.
+            if (!meta.IsSuccess)
+                return new PullResult { Exists = false, StatusCode = (int)meta.Status, ErrorBody = meta.Body };
             string? cTag = null;
             // The quotes are trimmed so the stored tag is bare; MakeEtag adds them back when
             // sending.
@@ -89,7 +92,7 @@ namespace Lorrabex.Sync.Wpf
             {
                 var resp = await _http.SendAsync(req).ConfigureAwait(false);
                 if (resp.StatusCode == HttpStatusCode.PreconditionFailed)
-                    return new PushResult { Conflict = true, StatusCode = 412 };
+                    return new PushResult { Conflict = true, Error = "HTTP 412: the cloud copy changed", StatusCode = 412 };
                 if (!resp.IsSuccessStatusCode)
                 {
                     var errBody = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);

@@ -29,7 +29,8 @@ namespace Lorrabex.Sync.Wpf
             get
             {
                 // Built only on first use, so the cache callbacks are attached before any account
-                // or token lookup reaches MSAL. This check is not locked.
+                // or token lookup reaches MSAL. The lock lets concurrent first callers build one.
+                lock (CacheLock)
                 if (_app is null)
                 {
                     _app = PublicClientApplicationBuilder.Create(ClientId)
@@ -118,7 +119,8 @@ namespace Lorrabex.Sync.Wpf
         internal static readonly string CacheFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorrabex Reminder", "msal_cache.bin");
         /// <summary>
-        /// Serializes file reads and writes between the before-access and after-access callbacks.
+        /// Serializes file reads and writes between the before-access and after-access callbacks,
+        /// and the first build of the app.
         /// </summary>
         private static readonly object CacheLock = new object();
 

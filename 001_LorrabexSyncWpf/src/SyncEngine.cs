@@ -75,6 +75,8 @@ namespace Lorrabex.Sync.Wpf
                     // with content, merge against it instead of overwriting; only if it is STILL
                     // absent/empty do we fall through to the blind adopt.
                     var confirm = await _onedrive.PullAsync(token, null).ConfigureAwait(false);
+                    // A failed re-check is no proof of absence: the pass fails instead of adopting.
+                    if (!confirm.Exists && confirm.StatusCode != 404) { outcome.Error = $"pull failed ({confirm.StatusCode})"; RecordFailure(); return outcome; }
                     if (confirm.Exists && !string.IsNullOrEmpty(confirm.Content))
                     {
                         SyncAuth.Diagnostic?.Invoke("diag: FIRST-SYNC race: cloud appeared concurrently, merging instead of overwrite");

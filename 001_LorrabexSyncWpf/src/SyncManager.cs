@@ -7,8 +7,8 @@ namespace Lorrabex.Sync.Wpf
     /// <summary>
     /// Background sync driver. Triggers: 3s debounce on local reminder change, start,
     /// foreground, manual Sync Now, network-available, 15-minute poll. Single-flight: a
-    /// trigger while a sync is running just marks <see cref="_dirty"/> so one follow-up
-    /// runs after the current sync completes.
+    /// trigger while a sync is running just marks <see cref="_dirty"/> (keeping any conflict
+    /// choices it brings) so one follow-up runs after the current sync completes.
     /// </summary>
     public sealed class SyncManager : IDisposable
     {
@@ -24,6 +24,8 @@ namespace Lorrabex.Sync.Wpf
 
         int  _syncing;   // 0 idle, 1 syncing
         bool _dirty;     // a trigger arrived while syncing  → run once more after
+        System.Collections.Generic.IDictionary<string, bool> _pendingChoices; // choices that arrived while syncing
+        readonly object _gate = new object(); // guards _syncing, _dirty and _pendingChoices together
         bool _stateLoaded; // load persisted state once
 
         public SyncManager(IReminderSyncSource source, SyncStateStore state)
@@ -95,10 +97,11 @@ namespace Lorrabex.Sync.Wpf
 
         async Task RunCore(System.Collections.Generic.IDictionary<string, bool> choices = null)
         {
-            // Exchange returns the old value, so only the caller that flipped 0 to 1 runs; others
-            // just set _dirty.
-            if (Interlocked.Exchange(ref _syncing, 1) == 1)
-            { _dirty = true; return; } // coalesce: will re-run after current pass
+            // Only the caller that flipped 0 to 1 runs; others just set _dirty, and leave their
+            // choices for the follow-up.
+            lock (_gate)
+                if (Interlocked.Exchange(ref _syncing, 1) == 1)
+                { _dirty = true; _pendingChoices = choices ?? _pendingChoices; return; } // coalesce: will re-run after current pass
             try
             {
                 var result = await _engine.SyncOnceAsync(choices).ConfigureAwait(false);
@@ -107,10 +110,17 @@ namespace Lorrabex.Sync.Wpf
             catch (Exception ex) { ErrorReported?.Invoke(ex.Message); }
             finally
             {
-                Interlocked.Exchange(ref _syncing, 0);
-                // A follow-up runs without the caller's choices, so conflict choices apply to one
-                // pass only.
-                if (_dirty) { _dirty = false; RunAsync(); } // one follow-up containing the latest events
+                System.Collections.Generic.IDictionary<string, bool> next;
+                bool rerun;
+                // Under the lock, so a trigger either lands before this check or finds the pass over.
+                lock (_gate)
+                {
+                    Interlocked.Exchange(ref _syncing, 0);
+                    // A follow-up runs with the choices that arrived during this pass, if any, so
+                    // conflict choices apply to one pass only.
+                    rerun = _dirty; _dirty = false; next = _pendingChoices; _pendingChoices = null;
+                }
+                if (rerun) RunAsync(next); // one follow-up containing the latest events
             }
         }
 

@@ -36,7 +36,7 @@ namespace Lorrabex.Sync.Wpf
 
             // The output starts from local so that non-reminder settings in the local file survive
             // the merge.
-            var outDoc = JObject.Parse(localJson ?? "{}");
+            var outDoc = JObject.Parse(string.IsNullOrWhiteSpace(localJson) ? "{}" : localJson);
             var localMeta = new JObject();
             foreach (var p in outDoc.Properties())
                 if (p.Name != "Reminders") localMeta[p.Name] = p.Value.DeepClone();

@@ -4,6 +4,7 @@
 // folder it is given, so they survive a restart and can be edited, and answers from them; the
 // OneDrive part accepts only bearer tokens it issued itself.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -27,6 +28,12 @@ namespace LorrabexCloudStub
 
         /// <summary>Base address the apps are pointed at, e.g. http://127.0.0.1:5080/.</summary>
         public string BaseUrl { get; }
+
+        /// <summary>
+        /// Statuses that the next OneDrive requests get instead of their answer, one each and in
+        /// order (0 answers as usual): a test's throttled or failing Graph.
+        /// </summary>
+        public readonly ConcurrentQueue<int> Faults = new ConcurrentQueue<int>();
 
         public CloudStub(int port, string dataDir)
         {
@@ -81,6 +88,11 @@ namespace LorrabexCloudStub
             if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || !ReadTokens(_dataDir).ContainsKey(auth.Substring(7)))
             {
                 Reply(ctx, 401, "{\"error\":{\"code\":\"InvalidAuthenticationToken\"}}");
+                return;
+            }
+            if (Faults.TryDequeue(out var fault) && fault != 0)
+            {
+                Reply(ctx, fault, "{\"error\":{\"code\":\"serviceNotAvailable\"}}");
                 return;
             }
             var file = Path.Combine(_dataDir, "reminders.json");

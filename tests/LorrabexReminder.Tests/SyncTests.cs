@@ -18,9 +18,11 @@ namespace LorrabexReminder.Tests
     /// </summary>
     public class SyncTests
     {
+        private static CloudStub Stub;
+
         private static readonly Lazy<string> StubData = new Lazy<string>(() =>
         {
-            var stub = TestPaths.StartStub(out var data);
+            var stub = Stub = TestPaths.StartStub(out var data);
             Environment.SetEnvironmentVariable("LORRABEX_GRAPH_URL", stub.BaseUrl);
             SyncAuth.Diagnostic = message => Diagnostics.Enqueue(message);
             return data;
@@ -166,6 +168,14 @@ namespace LorrabexReminder.Tests
 
             var results = new BlockingCollection<SyncEngine.SyncOutcome>();
             using var manager = new SyncManager(b.Store, b.State);
+            string cloudTitleAtReport = null;
+            // The user answers while the reporting pass is still running: the choice waits for its follow-up.
+            manager.ResultReported += outcome =>
+            {
+                if (outcome.Conflicts == null) return;
+                cloudTitleAtReport = (string)CloudReminder(r.Id)["Title"];
+                manager.ResolveConflicts(new Dictionary<string, bool> { [outcome.Conflicts[0].Id] = false });
+            };
             manager.ResultReported += results.Add;
             manager.SyncNow();
             Assert.True(results.TryTake(out var first, 20000));
@@ -173,11 +183,8 @@ namespace LorrabexReminder.Tests
             var conflict = Assert.Single(first.Conflicts);
             Assert.Equal("B's title", (string)JObject.Parse(conflict.LocalJson)["Title"]);
             Assert.Equal("A's title", (string)JObject.Parse(conflict.RemoteJson)["Title"]);
-            Assert.Equal("B's title", (string)CloudReminder(r.Id)["Title"]);
+            Assert.Equal("B's title", cloudTitleAtReport);
 
-            // The reporting pass is still finishing; a trigger during it would run without the choices.
-            await Task.Delay(300);
-            manager.ResolveConflicts(new Dictionary<string, bool> { [conflict.Id] = false });
             Assert.True(results.TryTake(out var second, 20000));
 
             Assert.Null(second.Error);
@@ -201,6 +208,40 @@ namespace LorrabexReminder.Tests
             Assert.True(outcome.Pushed);
             Assert.Contains(Diagnostics, d => d.Contains("304") && d.Contains("local diverged"));
             Assert.Equal("after", (string)CloudReminder(r.Id)["Title"]);
+        }
+
+        [Fact]
+        public async Task FailedMetadataRequestFailsThePullAndPushesNothing()
+        {
+            var a = new Device();
+            a.Add("from A");
+            await a.Sync();
+            var b = new Device();
+            b.Add("from B");
+            Stub.Faults.Enqueue(503);
+
+            var outcome = await b.Engine.SyncOnceAsync();
+
+            Assert.Equal("pull failed (503)", outcome.Error);
+            Assert.Single(CloudReminders());
+        }
+
+        [Fact]
+        public async Task FirstSyncWhoseConfirmingPullFailsLeavesTheCloudCopyAlone()
+        {
+            var a = new Device();
+            var fromA = a.Add("from A");
+            await a.Sync();
+            var b = new Device();
+            b.Add("from B");
+            // The first pull sees no file yet; the re-check that should find A's file fails.
+            Stub.Faults.Enqueue(404);
+            Stub.Faults.Enqueue(503);
+
+            var outcome = await b.Engine.SyncOnceAsync();
+
+            Assert.Equal("pull failed (503)", outcome.Error);
+            Assert.Equal(fromA.Id, (Guid)Assert.Single(CloudReminders())["Id"]);
         }
 
         [Fact]
