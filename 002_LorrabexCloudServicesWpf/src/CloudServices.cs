@@ -100,14 +100,14 @@ namespace Lorrabex.CloudServices.Wpf
         }
 
         // ---------------------------------------------------------------------
-        // On Win7 and earlier, https:// and protocol-relative URLs are fetched over http://.
+        // On Win7 and earlier, protocol-relative URLs are fetched over https://; any other URL
+        // is passed through unchanged.
         // ---------------------------------------------------------------------
         private static string Win7SafeUrl(string url)
         {
             if (string.IsNullOrEmpty(url)) return url;
             if (!IsWin7OrEarlier()) return url;
-            if (url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return "http://" + url.Substring(8);
-            if (url.StartsWith("//", StringComparison.Ordinal)) return "http:" + url;
+            if (url.StartsWith("//", StringComparison.Ordinal)) return "https:" + url;
             return url;
         }
 
@@ -634,7 +634,7 @@ namespace Lorrabex.CloudServices.Wpf
                         catch { /* malformed color from server, leave XAML default */ }
                     }
                 });
-                // Fetch body + apply the Win7 downgrade here, off the UI thread.
+                // Fetch body + prepare it here, off the UI thread.
                 string html = null;
                 try
                 {
@@ -675,30 +675,22 @@ namespace Lorrabex.CloudServices.Wpf
         }
 
         // ---------------------------------------------------------------------
-        // Prepares news HTML: on Win7 downgrades https:// references of the known hosts
-        // to http://, sets the page's <base href> and injects CSS that hides the
+        // Prepares news HTML: sets the page's <base href> and injects CSS that hides the
         // page-level scrollbar.
         // ---------------------------------------------------------------------
         private static string PrepareNewsHtml(string url, string html)
         {
             if (string.IsNullOrEmpty(html)) return html;
             string effective = Win7SafeUrl(url);
-            if (IsWin7OrEarlier())
-            {
-                int before = CountHttpsRefs(html);
-                html = DowngradeHttpsResources(html);
-                int after = CountHttpsRefs(html);
-                CloudLog.Trace("News", "[CloudServices] PrepareNewsHtml Win7 downgrade: httpsRefs " + before + " -> " + after
-                    + " (remaining 3rd-party https-only refs may still be blank)");
-            }
             string enc = System.Net.WebUtility.HtmlEncode(effective);
             string baseTag = "<base href=\"" + enc + "\">";
-            // Rewrite the server's own <base href> to the same URL.
+            // Rewrite the server's own <base href> to the same URL; a <base> without href gets ours too.
             int baseIdx = html.IndexOf("<base", StringComparison.OrdinalIgnoreCase);
             if (baseIdx >= 0)
             {
                 int hrefIdx = html.IndexOf("href=", baseIdx, StringComparison.OrdinalIgnoreCase);
-                if (hrefIdx > 0)
+                if (hrefIdx < 0 || hrefIdx > html.IndexOf('>', baseIdx)) baseIdx = -1;
+                else
                 {
                     char q = html[hrefIdx + 5];
                     if (q == '"' || q == '\'')
@@ -736,24 +728,6 @@ namespace Lorrabex.CloudServices.Wpf
                 }
             }
             return "<head>" + (baseIdx < 0 ? baseTag : string.Empty) + css + "</head>" + html;
-        }
-
-        // Strip https:// → http:// on the known hosts.
-        private static string DowngradeHttpsResources(string html)
-        {
-            string[] hosts = { "www.drarorex.com", "info.drarorex.com", "drarorex.com" };
-            foreach (string host in hosts)
-            {
-                html = html.Replace("https://" + host, "http://" + host);
-            }
-            return html;
-        }
-
-        private static int CountHttpsRefs(string html)
-        {
-            int n = 0, i = 0;
-            while ((i = html.IndexOf("https://", i, StringComparison.OrdinalIgnoreCase)) >= 0) { n++; i += "https://".Length; }
-            return n;
         }
 
         // Fetch + filter news. Returns the FIRST item that passes (type/lang/id/expired)

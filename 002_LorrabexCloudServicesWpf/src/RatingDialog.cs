@@ -18,7 +18,6 @@ namespace Lorrabex.CloudServices.Wpf
         private readonly RatingTheme _theme;
 
         private static readonly string HttpsUrl = CloudServiceConfig.ServerUrl("https://feedback.example/index.php?to=add");
-        private static readonly string HttpUrl = CloudServiceConfig.ServerUrl("http://feedback.example/index.php?to=add");
 
         public Outcome Result { get; private set; } = Outcome.Cancelled;
         public bool ForceExitOnSubmit { get; set; } = true;
@@ -398,22 +397,13 @@ namespace Lorrabex.CloudServices.Wpf
             }
             catch { }
 
-            // 1) Normal HTTPS POST.
+            // HTTPS POST only: a failure is logged, never resent over plain HTTP.
             UploadResult strict = TryUpload(HttpsUrl, values);
-            if (strict.Ok)
-            {
-                CloudLog.Write("Rating", "POST (https, strict) ok: " + Summary(values));
-                return;
-            }
-            CloudLog.Write("Rating", "POST (https, strict) failed: " + strict.Error);
-
-            // 2) Final fallback: plain HTTP.
-            UploadResult http = TryUpload(HttpUrl, values);
             CloudLog.Write("Rating",
-                "POST (http fallback) " + (http.Ok
-                    ? (IsOk(http.Body) ? "ok: " + Summary(values)
-                                       : "not successful: body=" + http.Body)
-                    : "failed: " + http.Error));
+                "POST (https, strict) " + (strict.Ok
+                    ? (IsOk(strict.Body) ? "ok: " + Summary(values)
+                                         : "not successful: body=" + strict.Body)
+                    : "failed: " + strict.Error));
         }
 
         private static string Summary(NameValueCollection v)
