@@ -91,8 +91,8 @@ namespace LorrabexReminder
             // Last-resort handler so an unexpected UI exception can't silently kill the app.
             DispatcherUnhandledException += (_, args) =>
             {
-                // Marking it handled stops WPF from ending the process; the exception is dropped
-                // without logging.
+                // Marking it handled stops WPF from ending the process; the exception is logged.
+                Logger.Write("App", "Unhandled UI exception: " + args.Exception);
                 args.Handled = true; // keep the timer + tray alive
             };
 
@@ -117,8 +117,9 @@ namespace LorrabexReminder
                         server.WaitForConnection();
                         using var reader = new StreamReader(server);
                         string? msg = reader.ReadLine();
-                        if (msg?.Trim() == "SHOW" && MainWindow is MainWindow mw)
-                            Application.Current?.Dispatcher.Invoke(mw.ShowFromTray);
+                        // MainWindow may only be read on the UI thread, so it is read there.
+                        if (msg?.Trim() == "SHOW")
+                            Application.Current?.Dispatcher.Invoke(() => { if (MainWindow is MainWindow mw) mw.ShowFromTray(); });
                     }
                     catch
                     {

@@ -34,7 +34,7 @@ namespace LorrabexReminder
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int dwAttribute, ref int pvAttribute, int cbAttribute);
 
         [DllImport("dwmapi.dll")]
-        private static extern bool DwmIsCompositionEnabled(out bool enabled);
+        private static extern int DwmIsCompositionEnabled(out bool enabled);
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS pMarInset);
@@ -57,7 +57,8 @@ namespace LorrabexReminder
         }
 
         /// <summary>
-        /// Build thresholds: 22000 and up is Windows 11, 17134 and up gets accent blur, and older
+        /// Build thresholds: 22621 and up (Windows 11 with the system backdrop attribute) gets the
+        /// system backdrop, 17134 and up gets accent blur, and older
         /// systems fall back to Aero glass only if DWM composition is on.
         /// </summary>
         public static Capability Detect()
@@ -65,9 +66,9 @@ namespace LorrabexReminder
             try
             {
                 int build = GetBuild();
-                if (build >= 22000) return Capability.Win11Backdrop;
+                if (build >= 22621) return Capability.Win11Backdrop;
                 if (build >= 17134) return Capability.Win10Acrylic;
-                if (DwmIsCompositionEnabled(out var c) && c)
+                if (DwmIsCompositionEnabled(out var c) == 0 && c)
                     return Capability.Win7Aero;
                 return Capability.None;
             }

@@ -222,8 +222,8 @@ namespace LorrabexReminder
         }
 
         /// <summary>
-        /// Rating-collection POST. First try the https:// URL with normal certificate validation;
-        /// on failure, fall back to http://.
+        /// Rating-collection POST to the https:// URL with normal certificate validation; a failure
+        /// is not resent over http://.
         /// All results are recorded in the log (fire-and-forget prohibits exceptions from being thrown, log instead).
         /// </summary>
         private static void SubmitFireAndForget(NameValueCollection values)
@@ -232,13 +232,9 @@ namespace LorrabexReminder
             catch { }
 
             var first = TryUpload("https://feedback.example/index.php?to=add", values);
-            if (first.Ok) { Logger.Write("Rating", "POST (https, strict) ok: " + Summary(values)); return; }
-            Logger.Write("Rating", "POST (https, strict) failed: " + first.Error);
-
-            var second = TryUpload("http://feedback.example/index.php?to=add", values);
-            Logger.Write("Rating", "POST (http fallback) " + (second.Ok
-                ? (IsOk(second.Body) ? "ok: " + Summary(values) : "not successful: body=" + second.Body)
-                : "failed: " + second.Error));
+            Logger.Write("Rating", "POST (https, strict) " + (first.Ok
+                ? (IsOk(first.Body) ? "ok: " + Summary(values) : "not successful: body=" + first.Body)
+                : "failed: " + first.Error));
         }
 
         /// <summary>Summary for success/failure log — does not write email / comment body (to avoid logging sensitive data).</summary>

@@ -156,8 +156,8 @@ namespace LorrabexReminder
 
             // Default: anchor bottom-right with a fixed margin above the taskbar so the popup never sits behind it.
             var area = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
-            double bottom = area.Bottom / scaleY;
-            double right = area.Right / scaleX;
+            double bottom = area.Bottom * scaleY;
+            double right = area.Right * scaleX;
             // Example: with a right edge of 1280 DIPs and Width 360, Left = 1280 - 360 - 12 = 908.
             Left = right - ActualWidth - RightMargin;
             Top = bottom - ActualHeight - BottomMargin;
@@ -180,8 +180,8 @@ namespace LorrabexReminder
                     scaleY = presSource.CompositionTarget.TransformFromDevice.M22;
                 }
                 var area = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
-                double bottom = area.Bottom / scaleY;
-                double right = area.Right / scaleX;
+                double bottom = area.Bottom * scaleY;
+                double right = area.Right * scaleX;
                 // Width and MinHeight stand in for the not-yet-measured size here, because
                 // ActualWidth and ActualHeight may still be zero before layout.
                 Left = right - Width - RightMargin;
@@ -197,7 +197,7 @@ namespace LorrabexReminder
             try
             {
                 double scaleY = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.M22 ?? 1.0;
-                double areaHeightDips = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height / scaleY;
+                double areaHeightDips = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height * scaleY;
                 // MinHeight wins over a tiny working area, so MaxHeight is never below 120.
                 // Example: a 700 DIP area gives min(420, 676) = 420.
                 MaxHeight = Math.Max(MinHeight, Math.Min(PreferredMaxHeight, areaHeightDips - BottomMargin));
@@ -296,10 +296,10 @@ namespace LorrabexReminder
                 foreach (var s in System.Windows.Forms.Screen.AllScreens)
                 {
                     var wa = s.WorkingArea;
-                    double waLeft = wa.Left / scaleX;
-                    double waTop = wa.Top / scaleY;
-                    double waRight = wa.Right / scaleX;
-                    double waBottom = wa.Bottom / scaleY;
+                    double waLeft = wa.Left * scaleX;
+                    double waTop = wa.Top * scaleY;
+                    double waRight = wa.Right * scaleX;
+                    double waBottom = wa.Bottom * scaleY;
                     // Require at least a small region of the popup to lie inside
                     // the working area; otherwise anchor fresh on next show.
                     double innerW = Math.Min(ActualWidth, 80);

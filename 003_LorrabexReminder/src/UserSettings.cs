@@ -120,8 +120,8 @@ namespace LorrabexReminder
                 if (File.Exists(AppPaths.SettingsFile))
                 {
                     var json = File.ReadAllText(AppPaths.SettingsFile);
-                    // A read or parse failure, or a null result, drops through to a fresh default
-                    // file, which replaces the existing one.
+                    // A read or parse failure, or a null result, drops through to fresh defaults,
+                    // which leave the existing file as it is.
                     var s = JsonConvert.DeserializeObject<UserSettings>(json, JsonDefaults.Settings);
                     if (s != null)
                     {
@@ -137,11 +137,11 @@ namespace LorrabexReminder
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { Logger.Write("Settings", "Load failed: " + ex.Message); }
             var fresh = new UserSettings { DeviceId = System.Guid.NewGuid().ToString("B"), Theme = "Beige", EncryptLocalData = false };
             fresh.InstallUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var f = fresh;
-            try { f.Save(); } catch { }
+            if (!File.Exists(AppPaths.SettingsFile)) try { f.Save(); } catch { }
             return f;
         }
 

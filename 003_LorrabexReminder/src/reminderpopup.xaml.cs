@@ -203,30 +203,21 @@ namespace LorrabexReminder
         {
             double popupW = popupSize.Width, popupH = popupSize.Height;
 
-            // Find the working area of the monitor under the button and
-            // convert its bounds with the target's device transform.
+            // Find the working area of the monitor under the button. WPF passes the sizes here in
+            // device pixels and reads the offsets back in device pixels, as PointToScreen and the
+            // monitor API give them, so nothing is converted.
             Point targetScreen;
             // Bounds default to an unbounded area, so if the screen lookup fails, the clamps and
             // space checks all pass and the menu drops below.
             double waLeft = 0, waTop = 0, waRight = double.MaxValue, waBottom = double.MaxValue;
             try
             {
-                var source = PresentationSource.FromVisual(target);
-                var m = source?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
-
                 targetScreen = target.PointToScreen(new Point(0, 0));
-                var inverse = m;
-                inverse.Invert();
-                // PointToScreen gives device pixels, but they are passed through the inverse
-                // matrix before Screen.FromPoint. This matches when the scale is 1.
-                var targetPipScreen = inverse.Transform(targetScreen);
                 var wa = System.Windows.Forms.Screen.FromPoint(
-                    new System.Drawing.Point((int)targetPipScreen.X, (int)targetPipScreen.Y))
+                    new System.Drawing.Point((int)targetScreen.X, (int)targetScreen.Y))
                     .WorkingArea;
-                var topLeft = m.Transform(new Point(wa.Left, wa.Top));
-                var bottomRight = m.Transform(new Point(wa.Right, wa.Bottom));
-                waLeft = topLeft.X; waTop = topLeft.Y;
-                waRight = bottomRight.X; waBottom = bottomRight.Y;
+                waLeft = wa.Left; waTop = wa.Top;
+                waRight = wa.Right; waBottom = wa.Bottom;
             }
             catch
             {

@@ -741,7 +741,9 @@ namespace BelmeVik
             if (baseIdx >= 0)
             {
                 int hrefEq = html.IndexOf("href=", baseIdx, StringComparison.OrdinalIgnoreCase);
-                if (hrefEq > 0)
+                // An href past the end of the base tag is another element's: such a base gets ours too.
+                if (hrefEq < 0 || hrefEq > html.IndexOf('>', baseIdx)) baseIdx = -1;
+                else
                 {
                     // href possible forms: href="..." / href='...' / href=unquoted
                     char q = html[hrefEq + 5];
@@ -768,8 +770,8 @@ namespace BelmeVik
                 int headGt = html.IndexOf('>', headIdx);
                 if (headGt >= 0)
                 {
-                    // A new base tag is added only when the page had none; an existing one was
-                    // rewritten above.
+                    // A new base tag is added only when the page had none with an href; an existing
+                    // one was rewritten above.
                     string inject = (baseIdx < 0 ? baseTag : string.Empty) +
                         "<style>html,body{overflow:hidden!important;margin:0!important;padding:0!important;width:100%!important;height:100%!important;}</style>";
                     return html.Insert(headGt + 1, inject);
