@@ -4,7 +4,7 @@ namespace Lorrabex.Sync.Wpf
 {
     public interface IReminderSyncSource
     {
-        // Local reminder file = single source of truth for "this device" (spec).
+        // Local reminder file = single source of truth for "this device".
         event Action Changed;
         string GetLocalJson();
         /// <summary>

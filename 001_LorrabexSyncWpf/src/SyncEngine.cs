@@ -111,7 +111,7 @@ namespace Lorrabex.Sync.Wpf
                     }
                 }
 
-                // 3) Remote unchanged since last baseline → push only if local diverged.
+                // Remote unchanged since last baseline → push only if local diverged.
                 if (pull.NotModified)
                 {
                     var curLocal = _source.GetLocalJson();
@@ -159,7 +159,7 @@ namespace Lorrabex.Sync.Wpf
                     return outcome;
                 }
 
-                // 4) 3-way merge of local and remote against the last agreed cloud state.
+                // 3-way merge of local and remote against the last agreed cloud state.
                 string localRaw = _source.GetLocalJson();
 
                 outcome.LocalCount  = CountReminders(localRaw);
@@ -176,13 +176,13 @@ namespace Lorrabex.Sync.Wpf
                 SyncAuth.Diagnostic?.Invoke($"diag: MERGED={outcome.MergedCount}" + (outcome.MergedCount != outcome.LocalCount ? $" (ADDED {outcome.MergedCount-outcome.LocalCount} from remote)" : ""));
                 if (merge.Conflicts.Count > 0) outcome.Conflicts = merge.Conflicts;
 
-                // 5) adopt merged locally iff it actually changes local
+                // adopt merged locally iff it actually changes local
                 bool localChanged = !JsonEquals(merge.MergedJson, localRaw);
                 // Adopting only on a real change avoids raising the source's Changed event, which
                 // would schedule another sync after the 3 s debounce.
                 if (localChanged) _source.AdoptMerged(merge.MergedJson);
 
-                // 6) PUSH (conditional, then single re-merge on conflict)
+                // PUSH (conditional, then single re-merge on conflict)
                 var projected = CloudEnvelope.Project(merge.MergedJson);
                 // Pushing against LastCTag fails with a conflict if anyone wrote after our pull,
                 // which is what triggers the single re-merge.
@@ -209,7 +209,7 @@ namespace Lorrabex.Sync.Wpf
                 // Conflict is not Ok.
                 if (!pushResult.Ok) { outcome.Error = pushResult.Error; RecordFailure(); return outcome; }
 
-                // 7) persist baseline & reset failure count
+                // persist baseline & reset failure count
                 _state.Current.LastCloudJson = projected;
                 _state.Current.LastCTag      = pushResult.NewCTag;
                 _state.Current.ConsecutiveFailures = 0;

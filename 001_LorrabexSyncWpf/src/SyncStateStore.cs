@@ -12,11 +12,11 @@ namespace Lorrabex.Sync.Wpf
         /// Held in memory and replaced wholesale by Load, so Load must run before any caller keeps
         /// a reference to Current.
         /// </summary>
-        private SyncStateStore.State _state = new SyncStateStore.State();
+        private State _state = new State();
 
-        public SyncStateStore.State Current
+        public State Current
         {
-            get => this._state;
+            get => _state;
         }
 
         public void Load()
@@ -25,12 +25,12 @@ namespace Lorrabex.Sync.Wpf
             {
                 // A missing, unreadable or null state file leaves the defaults in place, with sync
                 // disabled.
-                if (!File.Exists(SyncStateStore.StateFile))
+                if (!File.Exists(StateFile))
                     return;
-                SyncStateStore.State state = JsonConvert.DeserializeObject<SyncStateStore.State>(File.ReadAllText(SyncStateStore.StateFile));
+                State state = JsonConvert.DeserializeObject<State>(File.ReadAllText(StateFile));
                 if (state == null)
                     return;
-                this._state = state;
+                _state = state;
             }
             catch
             {
@@ -45,8 +45,8 @@ namespace Lorrabex.Sync.Wpf
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(SyncStateStore.StateFile));
-                File.WriteAllText(SyncStateStore.StateFile, JsonConvert.SerializeObject(this._state,
+                Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+                File.WriteAllText(StateFile, JsonConvert.SerializeObject(_state,
                     Newtonsoft.Json.Formatting.Indented));
             }
             catch
@@ -56,19 +56,19 @@ namespace Lorrabex.Sync.Wpf
 
         public async Task<T> RunExclusiveAsync<T>(Func<Task<T>> work)
         {
-            await SyncStateStore.Gate.WaitAsync().ConfigureAwait(false);
+            await Gate.WaitAsync().ConfigureAwait(false);
             try
             {
                 return await work().ConfigureAwait(false);
             }
             finally
             {
-                SyncStateStore.Gate.Release();
+                Gate.Release();
             }
         }
 
         public Task RunExclusiveAsync(Func<Task> work) =>
-            this.RunExclusiveAsync<int>(async () => { await work().ConfigureAwait(false); return 0; });
+            RunExclusiveAsync<int>(async () => { await work().ConfigureAwait(false); return 0; });
 
         private static readonly string StateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorrabex Reminder", "syncstate.json");
         /// <summary>
