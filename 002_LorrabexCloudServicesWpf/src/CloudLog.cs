@@ -49,8 +49,7 @@ namespace Lorrabex.CloudServices.Wpf
                 var e = Environment.GetEnvironmentVariable("LORRABEX_CLOUD_TRACE");
                 // Accepts "1" or "true" in any casing. Any other value, or a missing variable,
                 // leaves tracing off.
-                var r = !string.IsNullOrEmpty(e) && (e == "1" || e.Equals("true", StringComparison.OrdinalIgnoreCase));
-                _traceEnabled = r;
+                _traceEnabled = !string.IsNullOrEmpty(e) && (e == "1" || e.Equals("true", StringComparison.OrdinalIgnoreCase));
                 return _traceEnabled;
             }
         }

@@ -19,7 +19,7 @@ namespace Lorrabex.CloudServices.Wpf
     /// </summary>
     public static class CloudServices
     {
-        public const int MM_UPDATECHECK = 0x0D95;
+        public const int MM_UPDATECHECK = CloudMessages.MM_UPDATECHECK;
 
         // ---------------------------------------------------------------------
         // URL constants — must match main server hostnames.
@@ -87,9 +87,9 @@ namespace Lorrabex.CloudServices.Wpf
                 // short timeout on binary downloads (ad banner PNGs etc.)
                 using (var c = new TimedWebClient(AdImgTimeoutMs))
                 {
-                    var minebuffer = c.DownloadData(Win7SafeUrl(url));
-                    if (minebuffer != null && minebuffer.Length > AdMaxBytes) return null; // size guard
-                    return minebuffer;
+                    var data = c.DownloadData(Win7SafeUrl(url));
+                    if (data != null && data.Length > AdMaxBytes) return null; // size guard
+                    return data;
                 }
             }
             catch (Exception ex)
@@ -214,12 +214,12 @@ namespace Lorrabex.CloudServices.Wpf
                         state.Result.DownLink    = (string)jo["url"];
                         state.Result.VerInfo     = (string)jo["update_info"];
 
-                        string ddown = state.Result.DownLink ?? "";
+                        string downLink = state.Result.DownLink ?? "";
 
-                        if (!string.IsNullOrEmpty(ddown) && build > state.ClientBuild)
-                            status = 1;       // newer build on the server
-                        else if (!string.IsNullOrEmpty(ddown))
-                            status = 2;      // same build on the server
+                        if (!string.IsNullOrEmpty(downLink) && build > state.ClientBuild)
+                            status = UpdateCheckStatus.HasUpdate;
+                        else if (!string.IsNullOrEmpty(downLink))
+                            status = UpdateCheckStatus.Latest;
                         else
                             status = 0;      // no download URL → nothing to upgrade to
                     }
@@ -837,8 +837,7 @@ namespace Lorrabex.CloudServices.Wpf
                             var idTok = t["id"];
                             if (idTok != null && idTok.Type != JTokenType.Null)
                             {
-                                int id = (int)idTok;
-                                ids.Add(id);
+                                ids.Add((int)idTok);
                             }
                         }
                         unreadCount = ids.Count;
@@ -919,7 +918,7 @@ namespace Lorrabex.CloudServices.Wpf
         private static int TodayDate() { var d = DateTime.Now; return d.Year * 10000 + d.Month * 100 + d.Day; }
 
         /// <summary>Debug helper describing which implementation is loaded.</summary>
-        public static string GetLoadedDllPath() => "[managed] Lorrabex.CloudServices.Wpf (Route B, no native DLL)";
+        public static string GetLoadedDllPath() => "[managed] Lorrabex.CloudServices.Wpf (no native DLL)";
 
         // ---------------------------------------------------------------------
         // HKCU FEATURE_BROWSER_EMULATION for this host exe.

@@ -58,9 +58,9 @@ namespace Lorrabex.CloudServices.Wpf
                     // Swaps the byte order, e.g. 0x00FF8040 gives r=0x40, g=0x80, b=0xFF, a bluish
                     // background.
                     uint b = (captionColor.Value & 0xFF0000u) >> 16;
-                    uint gC = (captionColor.Value & 0x00FF00u) >> 8;
+                    uint g = (captionColor.Value & 0x00FF00u) >> 8;
                     uint r = (captionColor.Value & 0x0000FFu);
-                    Background = new SolidColorBrush(Color.FromRgb((byte)r, (byte)gC, (byte)b));
+                    Background = new SolidColorBrush(Color.FromRgb((byte)r, (byte)g, (byte)b));
                 }
                 catch { }
             }
@@ -70,7 +70,7 @@ namespace Lorrabex.CloudServices.Wpf
         // and the body is filled in once it returns. Until then a placeholder is shown.
         public WebPopupWindow(Func<Task<string>> loader, string title, IntPtr ownerHwnd,
                               int width = 0, int height = 0)
-            : this((string)null, null, title, ownerHwnd)
+            : this(null, null, title, ownerHwnd)
         {
             _loader = loader;
             if (width > 0 && height > 0)
