@@ -65,8 +65,7 @@ namespace LorrabexReminder
 
         private void EncryptCheck_Changed(object sender, RoutedEventArgs e)
         {
-            var on = EncryptCheck.IsChecked == true;
-            SetInputEnabled(on);
+            SetInputEnabled(EncryptCheck.IsChecked == true);
         }
 
         /// <summary>PasswordBox does not support two-way binding, sync via PasswordChanged.</summary>

@@ -4,13 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace LorrabexReminder
 {
-    public partial class ReminderPopup : Window, IComponentConnector
+    public partial class ReminderPopup : Window
     {
         public ReminderPopup()
         {

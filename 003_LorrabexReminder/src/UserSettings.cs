@@ -140,9 +140,8 @@ namespace LorrabexReminder
             catch (Exception ex) { Logger.Write("Settings", "Load failed: " + ex.Message); }
             var fresh = new UserSettings { DeviceId = System.Guid.NewGuid().ToString("B"), Theme = "Beige", EncryptLocalData = false };
             fresh.InstallUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var f = fresh;
-            if (!File.Exists(AppPaths.SettingsFile)) try { f.Save(); } catch { }
-            return f;
+            if (!File.Exists(AppPaths.SettingsFile)) try { fresh.Save(); } catch { }
+            return fresh;
         }
 
         /// <summary>

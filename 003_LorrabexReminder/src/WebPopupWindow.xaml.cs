@@ -43,10 +43,10 @@ namespace LorrabexReminder
                 try
                 {
                     uint val = captionColor.Value;
-                    // Splits the value into its low, middle and high bytes and uses them as blue,
-                    // green and red. For example 0x0000FF gives red.
-                    uint hr = (val & 0xFF0000) >> 16, hg = (val & 0x00FF00) >> 8, hb = (val & 0x0000FF);
-                    Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)hb, (byte)hg, (byte)hr));
+                    // Splits the value into its low, middle and high bytes and uses them as red,
+                    // green and blue. For example 0x0000FF gives red.
+                    uint b = (val & 0xFF0000) >> 16, g = (val & 0x00FF00) >> 8, r = (val & 0x0000FF);
+                    Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)r, (byte)g, (byte)b));
                 }
                 catch { }
             }
@@ -90,20 +90,20 @@ namespace LorrabexReminder
 
         private Window ResolveOwner()
         {
-            Window ow = null;
+            Window owner = null;
             if (_ownerHwnd != IntPtr.Zero)
             {
                 try
                 {
                     var src = HwndSource.FromHwnd(_ownerHwnd);
-                    if (src?.RootVisual is Window ownerWin1) ow = ownerWin1;
+                    if (src?.RootVisual is Window window) owner = window;
                 }
-                catch { ow = null; }
+                catch { owner = null; }
             }
             // Falls back to the application's main window when the handle is zero, is not a WPF
             // window, or lookup fails.
-            if (ow == null) ow = Application.Current?.MainWindow;
-            return ow;
+            if (owner == null) owner = Application.Current?.MainWindow;
+            return owner;
         }
 
         private void OnSourceInitialized(object sender, EventArgs e)
@@ -166,8 +166,7 @@ namespace LorrabexReminder
                     string target = null;
                     try
                     {
-                        var u = await _loader().ConfigureAwait(false);
-                        target = u;
+                        target = await _loader().ConfigureAwait(false);
                     }
                     catch { target = null; }
                     // Closes when the loader fails or returns nothing. Dispatcher.Invoke is needed

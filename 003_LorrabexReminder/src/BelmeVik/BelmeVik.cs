@@ -23,7 +23,7 @@ namespace BelmeVik
     /// </summary>
     public static class AlveVia
     {
-        public const int MM_UPDATECHECK = 3477;
+        public const int MM_UPDATECHECK = Lorrabex.CloudServices.Wpf.CloudMessages.MM_UPDATECHECK;
         public sealed class UpdateCheckResult
         {
             public int Status;
@@ -224,8 +224,7 @@ namespace BelmeVik
                 // RtlGetVersion reports the real OS version regardless of the application
                 // manifest. 6.1 is Windows 7, and majors below 6 are older still. A nonzero
                 // NTSTATUS or an exception counts as "not Win7 or earlier".
-                int nt = RtlGetVersion(ref info);
-                if (nt != 0) return false;
+                if (RtlGetVersion(ref info) != 0) return false;
                 return info.dwMajorVersion < 6u
                     || (info.dwMajorVersion == 6u && info.dwMinorVersion <= 1u);
             }
@@ -908,8 +907,7 @@ namespace BelmeVik
                             {
                                 // A non-numeric id throws, and the inner handler then leaves
                                 // unreadCount at 0.
-                                int id = (int)idTok;
-                                ids.Add(id);
+                                ids.Add((int)idTok);
                             }
                         }
                         unreadCount = ids.Count;
@@ -977,9 +975,8 @@ namespace BelmeVik
                         string name = k.GetValue("ProductName") as string;
                         string build = k.GetValue("CurrentBuildNumber") as string;
                         if (name == null) name = "";
-                        string os = name;
-                        if (!string.IsNullOrEmpty(build)) os = (os + " Build " + build).Trim();
-                        if (!string.IsNullOrEmpty(os)) return os;
+                        if (!string.IsNullOrEmpty(build)) name = (name + " Build " + build).Trim();
+                        if (!string.IsNullOrEmpty(name)) return name;
                     }
                 }
             }
@@ -1007,7 +1004,7 @@ namespace BelmeVik
 
         public static string GetLoadedDllPath()
         {
-            return "[managed] AlveVia (Route B, no native DLL)";
+            return "[managed] AlveVia (no native DLL)";
         }
 
         /// <summary>
@@ -1030,8 +1027,8 @@ namespace BelmeVik
                 {
                     // The DWORD is written only when the stored value differs, so repeated starts
                     // do not rewrite the key. The key is per user, so no elevation is needed.
-                    if (k != null && !Equals(k.GetValue(exe), (int)11001))
-                        k.SetValue(exe, (int)11001, RegistryValueKind.DWord);
+                    if (k != null && !Equals(k.GetValue(exe), 11001))
+                        k.SetValue(exe, 11001, RegistryValueKind.DWord);
                 }
             }
             catch (Exception ex)
