@@ -231,10 +231,10 @@ namespace LorrabexReminder
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls; }
             catch { }
 
-            var first = TryUpload("https://feedback.example/index.php?to=add", values);
-            Logger.Write("Rating", "POST (https, strict) " + (first.Ok
-                ? (IsOk(first.Body) ? "ok: " + Summary(values) : "not successful: body=" + first.Body)
-                : "failed: " + first.Error));
+            var upload = TryUpload("https://feedback.example/index.php?to=add", values);
+            Logger.Write("Rating", "POST (https, strict) " + (upload.Ok
+                ? (IsOk(upload.Body) ? "ok: " + Summary(values) : "not successful: body=" + upload.Body)
+                : "failed: " + upload.Error));
         }
 
         /// <summary>Summary for success/failure log — does not write email / comment body (to avoid logging sensitive data).</summary>

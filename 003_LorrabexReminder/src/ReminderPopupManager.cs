@@ -34,7 +34,7 @@ namespace LorrabexReminder
             if (reminders == null) return;
             // Null entries are dropped and cards are added highest priority first; with equal
             // priority the caller's order is kept because OrderByDescending is a stable sort.
-            var list = reminders.Where(r => r != null).OrderByDescending(r => (int)r.Priority).ToList();
+            var list = reminders.Where(r => r != null).OrderByDescending(r => r.Priority).ToList();
             if (list.Count == 0) return;
 
             Application.Current?.Dispatcher?.Invoke(() =>
